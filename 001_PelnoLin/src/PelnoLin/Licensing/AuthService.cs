@@ -1538,7 +1538,7 @@ namespace PelnoLin.Licensing
         /// <summary>
         /// 获取配置文件路径
         /// </summary>
-        private static string GetConfigPath()
+        internal static string GetConfigPath()
         {
             // Resolves to the roaming application-data folder plus PelnoLin; the directory is
             // created on demand, so any caller, including each LogActivity call, may create it.
