@@ -26,14 +26,16 @@ namespace PelnoLin.Licensing
     /// </summary>
     public static class AuthService
     {
-        // API 地址配置
-        private const string API_URL = "https://pelnolin.example/api/auth_api";
+        // API 地址配置：服务器根地址取自环境变量 PELNOLIN_SERVER，未设置时为 https://pelnolin.example
+        private static readonly string SERVER_ROOT =
+            (Environment.GetEnvironmentVariable("PELNOLIN_SERVER") ?? "https://pelnolin.example").TrimEnd('/');
+        private static readonly string API_URL = SERVER_ROOT + "/api/auth_api";
         /// <summary>
         /// Only VerifyCode uses this address, sending the upper-cased, trimmed activation code as
         /// the code query parameter of a GET; every other operation posts JSON to the other address
         /// through PostRequest.
         /// </summary>
-        private const string ACTIVATE_URL = "https://pelnolin.example/api/activate";
+        private static readonly string ACTIVATE_URL = SERVER_ROOT + "/api/activate";
 
         // 本地配置文件
         private const string CONFIG_FILE = "BelsabexAuth.json";
@@ -775,7 +777,7 @@ namespace PelnoLin.Licensing
                     // 使用 JSON 格式
                     string jsonData = JsonConvert.SerializeObject(request);
                     LogActivity("========== 开始请求 ==========");
-                    LogActivity("请求URL: https://pelnolin.example/api/auth_api");
+                    LogActivity("请求URL: " + API_URL);
                     // Password, new_password and token values are masked only in the log; the
                     // unmasked jsonData is what gets sent.
                     LogActivity("JSON: " + RedactSecrets(jsonData));
