@@ -1299,9 +1299,9 @@ namespace PelnoLin.Licensing
                 string userType = response.user_type != null ? response.user_type.ToString() : "free";
 
                 // Convert.ToInt32(user_id) above is outside any try, so if it throws, the previous
-                // _currentUser is kept and the exception reaches the caller's catch. No
-                // Fingerprint is assigned in this initializer, unlike objects written by
-                // SaveConfigToFile.
+                // _currentUser is kept and the exception reaches the caller's catch. The
+                // Fingerprint is computed below, before the file is written, as SaveConfigToFile
+                // does.
                 _currentUser = new UserConfig
                 {
                     Token = (string)(tokenStr ?? ""),
@@ -1318,6 +1318,7 @@ namespace PelnoLin.Licensing
                 try
                 {
                     string configPath = GetConfigPath();
+                    _currentUser.Fingerprint = ComputeFingerprint(_currentUser);
                     string json = JsonConvert.SerializeObject(_currentUser, Formatting.Indented);
                     // A write failure is only logged: the account then exists in memory for this
                     // process but not after a restart.
