@@ -55,7 +55,7 @@ namespace ZALTALIO.Bootstrap.Tests
             string log = File.ReadAllText(LogPath);
             Assert.Contains("[shim] 主模块加载失败 ✗", log);
             Assert.Contains("System.IO.FileNotFoundException", log);
-            Assert.Contains("[图量大师] 主模块加载失败：主模块文件不存在: " + Path.Combine(_dir, "joinLineReserve.dll"), commandLine);
+            Assert.Contains("主模块加载失败：主模块文件不存在: " + Path.Combine(_dir, "joinLineReserve.dll"), commandLine);
 
             File.Delete(LogPath);
             var shimApp = context.Assemblies.Single().GetType("ZALTALIO.Bootstrap.ShimApp");
