@@ -1,4 +1,7 @@
+using System;
 using System.IO;
+using System.Net;
+using System.Text;
 using PelnoLin.Licensing;
 using Xunit;
 
@@ -35,6 +38,33 @@ namespace PelnoLin.Tests
                 Assert.Equal(phone, AuthService.CurrentUser.Phone);
             }
             finally { StartServer(); }
+        }
+
+        [Fact]
+        public void AnAnswerThatIsNotJsonGivesAReadableFailure()
+        {
+            StopServer();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(Environment.GetEnvironmentVariable("PELNOLIN_SERVER") + "/");
+            listener.Start();
+            try
+            {
+                listener.GetContextAsync().ContinueWith(t =>
+                {
+                    using (var response = t.Result.Response)
+                    {
+                        byte[] body = Encoding.UTF8.GetBytes("{\"success\": tr");
+                        response.OutputStream.Write(body, 0, body.Length);
+                    }
+                });
+                Assert.Equal("服务器响应格式错误，请检查服务器是否返回了HTML错误页面", AuthService.SendSmsCode(NewPhone()).error);
+                Assert.Contains("JSON解析失败: ", File.ReadAllText(ConfigFile("auth_log.txt")));
+            }
+            finally
+            {
+                listener.Stop();
+                StartServer();
+            }
         }
 
         [Fact]

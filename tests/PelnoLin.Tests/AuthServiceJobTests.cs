@@ -26,7 +26,7 @@ namespace PelnoLin.Tests
             Assert.False(File.Exists(ConfigFile("BelsabexAuth.json")));
             Assert.Empty(Raised);
 
-            var response = AuthService.PhoneLogin(phone, code);
+            var response = AuthService.PhoneLogin(" " + phone, code);
             Assert.True(response.is_new_user);
             Assert.Equal(new[] { "AuthStateChanged" }, Raised);
             var saved = JsonConvert.DeserializeObject<UserConfig>(File.ReadAllText(ConfigFile("BelsabexAuth.json")));
@@ -92,9 +92,11 @@ namespace PelnoLin.Tests
         [Fact]
         public void RefreshUserStatusAppliesTheServerPhoneAndRaisesOnlyOnAChange()
         {
-            string phone = NewPhone();
-            Assert.True(AuthService.PhoneLogin(" " + phone, SendCode(phone)).success);
-            Assert.Equal(" " + phone, AuthService.CurrentUser.Phone);
+            string phone = SignIn();
+            string path = ConfigFile("BelsabexAuth.json");
+            File.WriteAllText(path, File.ReadAllText(path).Replace("\"Phone\": \"" + phone, "\"Phone\": \"0"));
+            ForgetLoadedAccount();
+            Assert.Equal("0", AuthService.CurrentUser.Phone);
             Raised.Clear();
 
             AuthService.RefreshUserStatus();

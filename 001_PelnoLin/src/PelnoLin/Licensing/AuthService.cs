@@ -188,9 +188,9 @@ namespace PelnoLin.Licensing
                 if (response.success)
                 {
                     // SaveUserConfig replaces the cached account, writes the file and raises
-                    // AuthStateChanged before the log line below; the phone stored here is the
-                    // untrimmed argument.
-                    SaveUserConfig(response, phone);
+                    // AuthStateChanged before the log line below; the phone is stored trimmed, as
+                    // it was sent.
+                    SaveUserConfig(response, phone.Trim());
                     LogActivity($"手机号{(response.is_new_user ? "注册" : "登录")}成功: {phone}");
                 }
                 else
@@ -237,8 +237,7 @@ namespace PelnoLin.Licensing
                 var response = PostRequest<PhoneLoginResponse>(request);
                 if (response.success)
                 {
-                    // The trimmed phone is stored here, whereas PhoneLogin stores the phone as it
-                    // was passed in.
+                    // The trimmed phone is stored here, as in PhoneLogin.
                     SaveUserConfig(response, phone.Trim());
                 }
                 return response;
@@ -817,11 +816,11 @@ namespace PelnoLin.Licensing
             {
                 // Reached when DeserializeObject fails on a success-status body; the caller gets a
                 // failed T instead of an exception.
-                LogActivity("JSON瑙ｆ瀽澶辫触: " + jex.Message);
+                LogActivity("JSON解析失败: " + jex.Message);
                 return new T
                 {
                     success = false,
-                    error = "鏈嶅姟鍣ㄥ搷搴旀牸寮忛敊璇\uE224紝璇锋\uE5C5鏌ユ湇鍔″櫒鏄\uE21A惁杩斿洖浜哓TML閿欒\uE1E4椤甸潰"
+                    error = "服务器响应格式错误，请检查服务器是否返回了HTML错误页面"
                 };
             }
             catch (WebException webEx)
