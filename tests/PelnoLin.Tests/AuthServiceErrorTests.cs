@@ -41,7 +41,7 @@ namespace PelnoLin.Tests
         }
 
         [Fact]
-        public void AnAnswerThatIsNotJsonGivesAReadableFailure()
+        public void ABrokenJsonAnswerGivesAReadableFailure()
         {
             StopServer();
             var listener = new HttpListener();
