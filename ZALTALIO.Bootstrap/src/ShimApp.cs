@@ -61,11 +61,11 @@ namespace ZALTALIO.Bootstrap
                 // other load failure.
                 if (!File.Exists(mainPath)) throw new FileNotFoundException("主模块文件不存在: " + mainPath, MainDllName);
 
-                // ① 未加载时才通过 ExtensionLoader 加载
+                // ② 未加载时才通过 ExtensionLoader 加载
                 if (!IsAlreadyLoaded(mainPath))
                     ExtensionLoader.Load(mainPath);
 
-                // ② 兜底：ExtensionLoader 未登记时改用 Assembly.LoadFrom
+                // ③ 兜底：ExtensionLoader 未登记时改用 Assembly.LoadFrom
                 if (!IsAlreadyLoaded(mainPath))
                 {
                     Assembly.LoadFrom(mainPath);
