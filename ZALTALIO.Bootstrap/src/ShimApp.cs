@@ -103,9 +103,9 @@ namespace ZALTALIO.Bootstrap
         {
             try
             {
-                string an = new AssemblyName(args.Name).Name;
+                string name = new AssemblyName(args.Name).Name;
                 // Satellite resource requests are never served from the folder.
-                if (string.IsNullOrEmpty(an) || an.EndsWith(".resources")) return null;
+                if (string.IsNullOrEmpty(name) || name.EndsWith(".resources")) return null;
 
                 Assembly req = args.RequestingAssembly;
                 if (req != null)
@@ -116,10 +116,10 @@ namespace ZALTALIO.Bootstrap
                 }
                 else
                 {
-                    if (!OwnAssemblyNames.Contains(an)) return null;
+                    if (!OwnAssemblyNames.Contains(name)) return null;
                 }
 
-                string candidate = Path.Combine(_myDir ?? string.Empty, an + ".dll");
+                string candidate = Path.Combine(_myDir ?? string.Empty, name + ".dll");
                 // Only an exact "name.dll" in the folder is used, and its version is not compared
                 // with the one requested.
                 if (File.Exists(candidate)) return Assembly.LoadFrom(candidate);
